@@ -1,0 +1,8 @@
+namespace ASPNETChatControl
+{
+    public enum InitialWindowStates
+    {
+        Maximized = 0,
+        Minimized = 1
+    }
+}
