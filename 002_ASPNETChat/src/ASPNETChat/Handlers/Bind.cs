@@ -32,6 +32,7 @@ namespace ASPNETChat.Handlers
             string sessionId = context.Request["SID"];
 
             AsyncRequest request = new AsyncRequest(cb, context, sessionId, lastMessageId);
+            request.AsyncState = extraData;
 
             LongPollingService.Singleton.AddRequest(request);
 

@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 using System.Web.Services;
 using ASPNETChat.DataObjects;
 using ASPNETChat.Helpers;
+using System.Web.SessionState;
 
 namespace ASPNETChat.Handlers
 {
@@ -17,7 +18,7 @@ namespace ASPNETChat.Handlers
     /// </summary>
     [WebService(Namespace = "http://tempuri.org/")]
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
-    public class ChatController : IHttpHandler
+    public class ChatController : IHttpHandler, IRequiresSessionState
     {
 
         static HttpContext Context { get { return HttpContext.Current; } }

@@ -33,8 +33,18 @@ namespace ASPNETChat.LongPolling
             while (true)
             {
                 // Iterates a snapshot because AddRequest can add to the list from request threads
-                // while this loop runs.
-                foreach (AsyncRequest request in _requests.ToArray())
+                // while this loop runs; the snapshot is taken under the lock.
+                AsyncRequest[] snapshot;
+                try
+                {
+                    _requestsLock.EnterReadLock();
+                    snapshot = _requests.ToArray();
+                }
+                finally
+                {
+                    _requestsLock.ExitReadLock();
+                }
+                foreach (AsyncRequest request in snapshot)
                 {
                     // ProcessRequest returning true means the request is finished and is dropped;
                     // false keeps it for the next pass.
