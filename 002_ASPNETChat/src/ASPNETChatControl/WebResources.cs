@@ -1,0 +1,21 @@
+using System.Web.UI;
+
+// The scripts and stylesheets that ChatControl registers, served through WebResource.axd.
+[assembly: WebResource("ASPNETChatControl.Resources.Scripts.jquery-1.4.2.min.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.Scripts.jquery-ui-1.8.4.custom.min.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.Scripts.soundmanager2-nodebug-jsmin.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.Scripts.date.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.Scripts.emoticons.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.Scripts.jquery.emoticon.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.Scripts.jquery.cookie.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.Scripts.jquery.json-2.2.min.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.Scripts.jquery.textarea-expander.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.Scripts.jquery.tmpl.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.Scripts.ASPNETChat.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.Scripts.ASPNETChat.ChatManager.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.iPhone.Scripts.touchscroll.min.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.iPhone.Scripts.iPhoneChatController.js", "text/javascript")]
+[assembly: WebResource("ASPNETChatControl.Resources.Style.jquery-ui-1.8.4.custom.css", "text/css")]
+[assembly: WebResource("ASPNETChatControl.Resources.Style.Main.css", "text/css")]
+[assembly: WebResource("ASPNETChatControl.Resources.iPhone.Style.Style.css", "text/css")]
+[assembly: WebResource("ASPNETChatControl.Resources.iPhone.Style.touchscroll.css", "text/css")]
