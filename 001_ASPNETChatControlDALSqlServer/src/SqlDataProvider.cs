@@ -261,9 +261,7 @@ namespace ASPNETChatControl.DAL.SqlServer
 
                 if (dbChatSession != null)
                 {
-                    // The activityTime argument is not used, and the stored value is always the
-                    // server's current time.
-                    dbChatSession.LastActivityTime = DateTime.Now;
+                    dbChatSession.LastActivityTime = activityTime;
 
                     try
                     {
