@@ -61,7 +61,7 @@ trap stop EXIT
 trap 'exit 143' TERM
 trap 'exit 130' INT
 
-fastcgi-mono-server4 /applications=/:"$SITE" /socket=unix:"$RUN/fastcgi.sock" /filename="$RUN/fastcgi.sock" &
+fastcgi-mono-server4 /applications=/:"$SITE" /socket=unix:"$RUN/fastcgi.sock" &
 FCGI_PID=$!
 nginx -e "$RUN/nginx-error.log" -p "$RUN" -c "$RUN/nginx.conf" &
 NGINX_PID=$!
