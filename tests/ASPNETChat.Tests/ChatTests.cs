@@ -18,20 +18,6 @@ namespace ASPNETChat.Tests
             _site = site;
         }
 
-        /// <summary>
-        /// Long-polls until an answer carries messages (an answer may come first for a change in
-        /// contact status).
-        /// </summary>
-        internal static JObject BindForMessages(ChatUser user, long lastMessageId)
-        {
-            JObject answer = null;
-            for (int i = 0; i < 3 && (answer == null || !answer["Messages"].Any()); i++)
-            {
-                answer = user.Bind(lastMessageId);
-            }
-            return answer;
-        }
-
         [Fact]
         public void TwoUsersStartedOnThePageChatThroughPollAndBind()
         {
@@ -41,7 +27,7 @@ namespace ASPNETChat.Tests
             ben.Start("ben");
             try
             {
-                var bind = Task.Run(() => BindForMessages(ben, 0));
+                var bind = Task.Run(() => ben.BindUntil(0, answer => answer["Messages"].Any()));
                 Thread.Sleep(1000);
                 ann.Send("ben", ann.ContactId("ben"), "hello ben");
                 JObject received = bind.Result;

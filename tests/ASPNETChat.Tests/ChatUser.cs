@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -37,25 +38,25 @@ namespace ASPNETChat.Tests
         }
 
         /// <summary>
-        /// Posts the Default.aspx form (or the page given) through one of its buttons and returns
-        /// the answer; a page holding the chat sets SessionId.
+        /// Posts the Default.aspx form through one of its buttons and returns the answer; a page
+        /// holding the chat sets SessionId.
         /// </summary>
-        public HttpResponseMessage Post(string button, string name = "", string page = "Default.aspx")
+        public HttpResponseMessage Post(string button, string name = "")
         {
-            string form = GetText(page);
+            string form = GetText("Default.aspx");
             var fields = Regex.Matches(form, "<input type=\"hidden\" name=\"(__[A-Z]+)\" id=\"__[A-Z]+\" value=\"([^\"]*)\"")
                 .Cast<Match>().ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
             fields["txtName"] = name;
             fields[button] = button;
-            var answer = _http.PostAsync(_baseUrl + page, new FormUrlEncodedContent(fields)).Result;
+            var answer = _http.PostAsync(_baseUrl + "Default.aspx", new FormUrlEncodedContent(fields)).Result;
             Match sid = Regex.Match(answer.Content.ReadAsStringAsync().Result, "sessionId: '([^']+)'");
             SessionId = sid.Success ? sid.Groups[1].Value : SessionId;
             return answer;
         }
 
-        public string Start(string name = "", string page = "Default.aspx")
+        public string Start(string name = "")
         {
-            return Post("btnStart", name, page).Content.ReadAsStringAsync().Result;
+            return Post("btnStart", name).Content.ReadAsStringAsync().Result;
         }
 
         public void Stop()
@@ -71,6 +72,20 @@ namespace ASPNETChat.Tests
         public JObject Bind(long lastMessageId)
         {
             return JObject.Parse(GetText("Bind.axd?SID=" + SessionId + "&LMI=" + lastMessageId));
+        }
+
+        /// <summary>
+        /// Long-polls until an answer is done (at most three times: an answer may come first for
+        /// another change).
+        /// </summary>
+        public JObject BindUntil(long lastMessageId, Func<JObject, bool> done)
+        {
+            JObject answer = Bind(lastMessageId);
+            for (int i = 1; i < 3 && !done(answer); i++)
+            {
+                answer = Bind(lastMessageId);
+            }
+            return answer;
         }
 
         public void Send(string toName, string toId, string message, bool typing = false)

@@ -150,15 +150,7 @@ namespace ASPNETChat.Tests
 
             bea.Start("bea");
             var bo = new ChatUser(_site);
-            var bind = Task.Run(() =>
-            {
-                JObject answer = null;
-                for (int i = 0; i < 3 && (answer == null || answer["Contacts"].Type == JTokenType.Null || !answer["Contacts"].Any(c => (string)c["Username"] == "bo")); i++)
-                {
-                    answer = bea.Bind(0);
-                }
-                return answer;
-            });
+            var bind = Task.Run(() => bea.BindUntil(0, answer => answer["Contacts"].Type != JTokenType.Null && answer["Contacts"].Any(c => (string)c["Username"] == "bo")));
             Thread.Sleep(1000);
             bo.Start("bo");
             Assert.True(bind.Wait(10000));

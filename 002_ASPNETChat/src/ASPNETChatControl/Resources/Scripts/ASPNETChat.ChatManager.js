@@ -33,11 +33,7 @@ var ChatManager = (function ($) {
         var list = $('#chat-contacts .chat-contact-list').empty();
         $.each(contacts, function (i, contact) {
             manager.contacts[contact.UserId] = contact;
-            var row = $('#chat-contact-template').tmpl(manager.chat.contactData(contact));
-            if (contact.StatusText === 'Offline') {
-                row.css('display', manager.chat.offlineDisplay);
-            }
-            list.append(row);
+            list.append(manager.chat.contactRow(contact));
         });
     };
 

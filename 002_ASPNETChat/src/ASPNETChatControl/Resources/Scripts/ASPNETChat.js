@@ -92,10 +92,15 @@ var ASPNETChat = (function ($) {
     };
 
     /// <summary>
-    /// The values a contact row template shows.
+    /// A contact's row from the page's contact template, with any values the controller adds;
+    /// offline rows take the offline display.
     /// </summary>
-    chat.contactData = function (contact) {
-        return $.extend({ Photo: chat.photoUrl(contact.UserId), StatusLiteral: chat.literals[contact.StatusText] || contact.StatusText }, contact);
+    chat.contactRow = function (contact, extra) {
+        var row = $('#chat-contact-template').tmpl($.extend({ Photo: chat.photoUrl(contact.UserId), StatusLiteral: chat.literals[contact.StatusText] || contact.StatusText }, extra, contact));
+        if (contact.StatusText === 'Offline') {
+            row.css('display', chat.offlineDisplay);
+        }
+        return row;
     };
 
     /// <summary>

@@ -21,11 +21,7 @@ var iPhoneChatController = (function ($) {
         var list = $('#chat-contacts .chat-contact-list').empty();
         $.each(contacts, function (i, contact) {
             controller.contacts[contact.UserId] = contact;
-            var row = $('#chat-contact-template').tmpl($.extend({ Unread: controller.unread[contact.UserId] || '' }, controller.chat.contactData(contact)));
-            if (contact.StatusText === 'Offline') {
-                row.css('display', controller.chat.offlineDisplay);
-            }
-            list.append(row);
+            list.append(controller.chat.contactRow(contact, { Unread: controller.unread[contact.UserId] || '' }));
         });
     };
 
