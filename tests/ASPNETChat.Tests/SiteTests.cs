@@ -128,11 +128,11 @@ namespace ASPNETChat.Tests
             Assert.Equal("mia", (string)typing["Username"]);
             Assert.True((bool)typing["Messages"].Single()["Typing"]);
 
-            mia.Send("max", maxId, "hello");
+            mia.Send("max", maxId, "if x<y then <b>bold</b>");
             max.Get("Poll.axd?Send=1&SID=unknown&to=max&toId=" + maxId + "&msg=forged");
             JObject news = max.Poll(0);
             JToken message = news["Messages"].Single()["Messages"].Single();
-            Assert.Equal("hello", (string)message["Msg"]);
+            Assert.Equal("if x<y then <b>bold</b>", (string)message["Msg"]);
             Assert.Equal(max.ContactId("mia"), (string)message["SenderId"]);
             Assert.Empty(max.Poll((long)news["LMI"])["Messages"]);
             Assert.Empty(mia.Poll(0)["Messages"]);
