@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ASPNETChat.DataObjects;
+using ASPNETChat.LongPolling;
+using ASPNETChatControl;
+using ASPNETChatControl.DAL;
 using ASPNETChatControl.DAL.SqlServer;
 using Mono.Data.Sqlite;
 using Xunit;
@@ -87,6 +90,28 @@ namespace ASPNETChat.Tests
             _provider.SetLastContactStatus("ABC-def", new List<ContactStatus> { Status("2", enContactStatus.Online) });
             _provider.SetLastContactStatus("abc-DEF", new List<ContactStatus> { Status("3", enContactStatus.Online) });
             Assert.Equal("3", _provider.GetLastContactStatus("Abc-Def").Single().UserId);
+        }
+
+        [Fact]
+        public void ALongPollSeesNoChangeInTheSameStatusesReadBackInAnyOrder()
+        {
+            IChatDataProvider inMemory = ChatControl.DataProvider;
+            ChatControl.DataProvider = _provider;
+            try
+            {
+                _provider.SetLastContactStatus("s", new List<ContactStatus> { Status("3", enContactStatus.Online), Status("2", enContactStatus.Offline) });
+                var sameInOrder = new List<ContactStatus> { Status("3", enContactStatus.Online), Status("2", enContactStatus.Offline) };
+                var sameReordered = new List<ContactStatus> { Status("2", enContactStatus.Offline), Status("3", enContactStatus.Online) };
+                var changed = new List<ContactStatus> { Status("2", enContactStatus.Online), Status("3", enContactStatus.Online) };
+                Assert.False(new AsyncRequest(null, null, "s", 0).LastContactStatusDiffersFrom(sameInOrder));
+                Assert.False(new AsyncRequest(null, null, "s", 0).LastContactStatusDiffersFrom(sameReordered));
+                Assert.True(new AsyncRequest(null, null, "s", 0).LastContactStatusDiffersFrom(changed));
+                Assert.False(new AsyncRequest(null, null, "s", 0).LastContactStatusDiffersFrom(changed));
+            }
+            finally
+            {
+                ChatControl.DataProvider = inMemory;
+            }
         }
     }
 }

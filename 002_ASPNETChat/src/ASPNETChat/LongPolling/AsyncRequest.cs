@@ -152,8 +152,7 @@ namespace ASPNETChat.LongPolling
             {
                 for (int i = 0; i < newContactStatus.Count; i++)
                 {
-                    if (newContactStatus[i].UserId != LastContactStatus[i].UserId ||
-                        newContactStatus[i].Status != LastContactStatus[i].Status)
+                    if (!LastContactStatus.Any(s => s.UserId == newContactStatus[i].UserId && s.Status == newContactStatus[i].Status))
                     {
                         ret = true;
                     }
