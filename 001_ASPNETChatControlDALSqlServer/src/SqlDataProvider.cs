@@ -137,10 +137,9 @@ namespace ASPNETChatControl.DAL.SqlServer
         /// <remarks>Used to check whether message is Typing message or not</remarks>
         public DateTime GetActivityTime(String userChatSessionId)
         {
-            // Returns null when no session matches. Reading LastActivityTime then throws
-            // NullReferenceException, so an unknown ID is not reported as a missing value.
+            // An unknown ID reports DateTime.MinValue, as the in-memory store does.
             Session dbChatSession = GetDBChatSessionById(userChatSessionId);
-            return dbChatSession.LastActivityTime;
+            return dbChatSession != null ? dbChatSession.LastActivityTime : DateTime.MinValue;
         }
 
         /// <summary>
