@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Web;
 using System.Web.SessionState;
 using ASPNETChat.DataObjects;
 using ASPNETChat.Handlers;
+using ASPNETChat.LongPolling;
 using ASPNETChatControl;
 using ASPNETChatControl.DAL;
 using ASPNETChatControl.Extensibility;
@@ -118,6 +121,19 @@ namespace ASPNETChat.Tests
             var next = new ChatMessage { MessageContents = "four" };
             store.AddMessageToList(next, sessionId);
             Assert.Equal(8, next.MessageId);
+
+            string busySessionId = Guid.NewGuid().ToString();
+            Parallel.For(0, 2000, i => store.AddMessageToList(new ChatMessage(), busySessionId));
+            Assert.Equal(Enumerable.Range(1, 2000), store.GetAllMessages(busySessionId).Select(m => (int)m.MessageId).OrderBy(id => id));
+        }
+
+        [Fact]
+        public void ALongPollThatFailsLeavesTheOthersServed()
+        {
+            var answered = new ManualResetEventSlim();
+            LongPollingService.Singleton.AddRequest(new AsyncRequest(r => { throw new InvalidOperationException(); }, null, "unknown", 0));
+            LongPollingService.Singleton.AddRequest(new AsyncRequest(r => answered.Set(), null, "unknown", 0));
+            Assert.True(answered.Wait(5000));
         }
 
         [Fact]

@@ -73,9 +73,9 @@ namespace ASPNETChat.Tests
             var dora = new ChatUser(_site);
             Assert.DoesNotContain("ASPNETChat.start", dora.GetText("Default.aspx"));
 
-            string page = dora.Start("dora");
+            string page = dora.Start("Dora O'Brien");
             Assert.Matches("sessionId: '[0-9a-f-]{36}'", page);
-            Assert.Contains("username: 'dora'", page);
+            Assert.Contains("username: 'Dora O\\u0027Brien'", page);
             Assert.Matches("response: \\{\"SessionValid\":true,\"Messages\":\\[\\],\"LMI\":0,\"Contacts\":\\[\\{", page);
             Assert.Contains("\"Minimize\": \"Minimize\"", page);
             Assert.Contains("<span class=\"chat-title\">Contacts</span>", page);
@@ -108,7 +108,7 @@ namespace ASPNETChat.Tests
             List<string> assets = Assets(olga, page, 10, 1);
             Assert.DoesNotContain(assets, a => a.Contains("jQuery v1.12.4") || a.Contains("jQuery UI"));
             Assert.Contains("<span class=\"chat-title\">Kontakte</span>", page);
-            Assert.Contains("literals: { \"Contacts\": \"Kontakte\"", page);
+            Assert.Contains("literals: {\"Contacts\":\"Kontakte\",\"Maximize\":\"Maximize\"", page);
             Assert.Contains("offlineDisplay: 'none'", page);
             Assert.Contains("contactsWindowState: 'Minimized'", page);
             olga.Stop();
@@ -136,6 +136,7 @@ namespace ASPNETChat.Tests
             Assert.Equal(max.ContactId("mia"), (string)message["SenderId"]);
             Assert.Empty(max.Poll((long)news["LMI"])["Messages"]);
             Assert.Empty(mia.Poll(0)["Messages"]);
+            Assert.Contains("if x\\u003cy then \\u003cb\\u003ebold", max.GetText("Default.aspx"));
 
             mia.Stop();
             max.Stop();
@@ -169,6 +170,10 @@ namespace ASPNETChat.Tests
             using (var photo = Image.FromStream(new MemoryStream(pia.Get("ChatPhoto.axd?userId=" + pia.ContactId("pat") + "&s=1").Content.ReadAsByteArrayAsync().Result)))
             {
                 Assert.Equal(30, photo.Width);
+            }
+            using (var photo = Image.FromStream(new MemoryStream(pia.Get("ChatPhoto.axd?userId=nobody&s=2").Content.ReadAsByteArrayAsync().Result)))
+            {
+                Assert.Equal(22, photo.Width);
             }
             byte[] nophoto = pia.Get("ChatPhoto.axd?i=nophoto.jpg").Content.ReadAsByteArrayAsync().Result;
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, nophoto.Take(2));

@@ -347,27 +347,29 @@ namespace ASPNETChatControl
 
                         //Default literals
                         string literalsJson = GetResourceContents("ASPNETChatControl.Resources.Templates.Literals-en.json");
+                        Dictionary<string, string> literals = JsonConvert.DeserializeObject<Dictionary<string, string>>(literalsJson);
 
-                        //Overriden literals
+                        //Overriden literals: each one in the file replaces its default
                         if (!string.IsNullOrEmpty(this.LiteralsJsonFile))
                         {
                             string filename = HttpContext.Current.Server.MapPath(this.LiteralsJsonFile);
                             if (System.IO.File.Exists(filename))
                             {
-                                literalsJson = System.IO.File.ReadAllText(filename);
+                                foreach (var literal in JsonConvert.DeserializeObject<Dictionary<string, string>>(System.IO.File.ReadAllText(filename)))
+                                    literals[literal.Key] = literal.Value;
+                                literalsJson = JsonConvert.SerializeObject(literals);
                             }
                         }
                         
-                        Dictionary<string, string> literals = JsonConvert.DeserializeObject<Dictionary<string, string>>(literalsJson); 
                         JsResponse response = ChatController.GetResponseObject(true, SessionHelper.ChatSession.UserId, 0);
                         DataProvider.SetLastContactStatus(CurrentChatSession.UserChatSessionId, response.Contacts);
-                        string responseJson = JsonConvert.SerializeObject(response);
+                        string responseJson = JsonConvert.SerializeObject(response, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml });
                         string offlineDisplay = HideOfflineUsers ? "none" : "block";
                         
                         string markupTxt = GetResourceContents(IsiPhone ? "ASPNETChatControl.Resources.iPhone.Templates.Markup.htm" : "ASPNETChatControl.Resources.Templates.Markup.htm");
 
                         markupTxt = markupTxt.Replace("{SessionId}", CurrentChatSession.UserChatSessionId.ToString());
-                        markupTxt = markupTxt.Replace("{Username}", CurrentChatSession.Username);
+                        markupTxt = markupTxt.Replace("{Username}", HttpUtility.JavaScriptStringEncode(CurrentChatSession.Username));
                         markupTxt = markupTxt.Replace("{ResponseJson}", responseJson);
                         markupTxt = markupTxt.Replace("{OfflineDisplay}", offlineDisplay);
                         markupTxt = markupTxt.Replace("{LiteralsJson}", literalsJson);

@@ -97,7 +97,7 @@ namespace ASPNETChatControl
                         httpHandlers = new HttpHandlersSection();
                         System.Configuration.ConfigurationSectionGroup sectionGroup = config.GetSectionGroup("system.web");
                         if (sectionGroup == null)
-                            config.SectionGroups.Add("system.web", new System.Configuration.ConfigurationSectionGroup());
+                            config.SectionGroups.Add("system.web", sectionGroup = new System.Configuration.ConfigurationSectionGroup());
                         sectionGroup.Sections.Add("httpHandlers", httpHandlers);
                     }
 

@@ -135,12 +135,12 @@ namespace ASPNETChat.BLL
         internal static string GetUserPhotoName(string userId)
         {
             IChatDataProvider manager = ChatControl.DataProvider;
-            return GetChatSessionByUserId(userId).ChatPhotoName;
+            return GetChatSessionByUserId(userId)?.ChatPhotoName;
         }
 
         internal static int GetDummyUserId()
         {
-            return ++UserCount;
+            return System.Threading.Interlocked.Increment(ref UserCount);
         }
 
         internal static string CreateUserChatSessionId(string username, string userId, string chatPhotoName, bool deleteExisting)

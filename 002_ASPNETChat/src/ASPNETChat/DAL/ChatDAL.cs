@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
@@ -39,21 +40,21 @@ namespace ASPNETChat.DAL
         private static bool _inMemory = false;
 
         private static XDocument _sessionList;
-        private static Dictionary<string, XDocument> _messageLists;
-        private static Dictionary<string, long> _userActivityTimes;
+        private static ConcurrentDictionary<string, XDocument> _messageLists;
+        private static ConcurrentDictionary<string, long> _userActivityTimes;
         private static ReaderWriterLock _sessionListLock;
-        private static Dictionary<string, ReaderWriterLock> _messageListLocks;
+        private static ConcurrentDictionary<string, ReaderWriterLock> _messageListLocks;
 
         // static constructor (executed once per AppDomain)
         static ChatDAL()
         {
             _sessionListLock = new ReaderWriterLock();
-            _messageListLocks = new Dictionary<string, ReaderWriterLock>();
-            _userActivityTimes = new Dictionary<string, long>();
+            _messageListLocks = new ConcurrentDictionary<string, ReaderWriterLock>();
+            _userActivityTimes = new ConcurrentDictionary<string, long>();
             // A missing or empty InMemory setting means in-memory mode; only an explicit "false"
             // turns on XML files. Any other text makes Convert.ToBoolean throw.
             _inMemory = string.IsNullOrEmpty(ConfigurationManager.AppSettings["InMemory"]) || Convert.ToBoolean(ConfigurationManager.AppSettings["InMemory"]);
-            _messageLists = new Dictionary<string, XDocument>();
+            _messageLists = new ConcurrentDictionary<string, XDocument>();
 
             if (_inMemory)
             {
@@ -116,7 +117,7 @@ namespace ASPNETChat.DAL
             }
             else if (_inMemory && !_messageLists.ContainsKey(userChatSessionId))
             {
-                _messageLists.Add(userChatSessionId, CreateXmlDoc(MessagesXmlRoot));
+                _messageLists.TryAdd(userChatSessionId, CreateXmlDoc(MessagesXmlRoot));
             }
         }
 
@@ -162,7 +163,7 @@ namespace ASPNETChat.DAL
                 {
                     if (!_messageListLocks.ContainsKey(userChatSessionId))
                     {
-                        _messageListLocks.Add(userChatSessionId, new ReaderWriterLock());
+                        _messageListLocks.TryAdd(userChatSessionId, new ReaderWriterLock());
                     }
                 }
             }
@@ -461,7 +462,7 @@ namespace ASPNETChat.DAL
             // The first call for a session always stores the time, even DateTime.MinValue.
             if (!_userActivityTimes.ContainsKey(userChatSessionId))
             {
-                _userActivityTimes.Add(userChatSessionId, activityTime.Ticks);
+                _userActivityTimes.TryAdd(userChatSessionId, activityTime.Ticks);
                 return;
             }
 

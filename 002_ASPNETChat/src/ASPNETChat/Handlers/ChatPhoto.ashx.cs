@@ -119,6 +119,7 @@ namespace ASPNETChat.Handlers
 
             }
             // Write the photo to the response stream
+            this._context.Response.ContentType = "image/png";
             this._context.Response.OutputStream.Write(data, 0, data.Length);
         }
 
@@ -190,6 +191,8 @@ namespace ASPNETChat.Handlers
 
             //Create thumbnail
             var bmpSquare = new Bitmap(_thumbnailSize, _thumbnailSize);
+            using (FullSizeImage)
+            using (bmpSquare)
             using (var g = Graphics.FromImage(bmpSquare))
             {
                 g.CompositingQuality = CompositingQuality.HighSpeed;
@@ -200,7 +203,7 @@ namespace ASPNETChat.Handlers
                 using (var ms = new MemoryStream())
                 {
                     bmpSquare.Save(ms, ImageFormat.Png);
-                    return ms.GetBuffer();
+                    return ms.ToArray();
                 }
             }
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
@@ -47,8 +48,18 @@ namespace ASPNETChat.LongPolling
                 foreach (AsyncRequest request in snapshot)
                 {
                     // ProcessRequest returning true means the request is finished and is dropped;
-                    // false keeps it for the next pass.
-                    if (request.ProcessRequest())
+                    // false keeps it for the next pass. One that throws is dropped as well, so the
+                    // loop goes on serving the others.
+                    bool finished;
+                    try
+                    {
+                        finished = request.ProcessRequest();
+                    }
+                    catch (Exception)
+                    {
+                        finished = true;
+                    }
+                    if (finished)
                     {
                         try
                         {

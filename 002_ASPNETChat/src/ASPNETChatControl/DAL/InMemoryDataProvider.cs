@@ -2,11 +2,13 @@ using ASPNETChat.DataObjects;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace ASPNETChatControl.DAL
 {
     /// <summary>
-    /// All data lives only in process memory and is lost when the application restarts.
+    /// All data lives only in process memory and is lost when the application restarts. Each
+    /// public method holds the store's lock, so concurrent requests may share it.
     /// </summary>
     public class InMemoryDataProvider : IChatDataProvider
     {
@@ -49,6 +51,7 @@ namespace ASPNETChatControl.DAL
             };
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public UserChatSession CreateNewChatSession(string userId, string username, string photoName)
         {
             UserChatSession session = new UserChatSession();
@@ -60,6 +63,7 @@ namespace ASPNETChatControl.DAL
             return session;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddMessageToList(ChatMessage message, string userChatSessionId)
         {
             List<ChatMessage> messages = GetMessageList(userChatSessionId);
@@ -72,6 +76,7 @@ namespace ASPNETChatControl.DAL
             messages.Add(message);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public UserChatSession GetChatSessionBySessionId(string userChatSessionId)
         {
             List<UserChatSession> sessions = GetAllSessions();
@@ -93,6 +98,7 @@ namespace ASPNETChatControl.DAL
             return _chatMessages[userChatSessionId];
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public List<ChatMessage> GetAllMessages(string userChatSessionId)
         {
             // Returns a copy, so callers can change the list without touching stored messages,
@@ -100,6 +106,7 @@ namespace ASPNETChatControl.DAL
             return GetMessageList(userChatSessionId).ToList();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public List<ChatMessage> GetAllMessagesAfterMessageId(string userChatSessionId, long messageId)
         {
             List<ChatMessage> messages = GetAllMessages(userChatSessionId);
@@ -107,6 +114,7 @@ namespace ASPNETChatControl.DAL
             return messages.Where(m => m.MessageId > messageId).ToList();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public DateTime GetActivityTime(string userChatSessionId)
         {
             if (!_activityTimes.ContainsKey(userChatSessionId))
@@ -117,11 +125,13 @@ namespace ASPNETChatControl.DAL
             return _activityTimes[userChatSessionId];
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public List<UserChatSession> GetAllSessions()
         {
             return _chatSessions.ToList();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void UpdateActivityTime(string userChatSessionId, DateTime activityTime)
         {
             if (!_activityTimes.ContainsKey(userChatSessionId))
@@ -132,6 +142,7 @@ namespace ASPNETChatControl.DAL
             _activityTimes[userChatSessionId] = activityTime;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public UserChatSession UpdateExistingChatSession(string existingSessionId, string userId, string username, string photoName)
         {
             // Throws if no session has this id, because the lookup result is used without a null
@@ -143,12 +154,14 @@ namespace ASPNETChatControl.DAL
             return session;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public UserChatSession GetChatSessionByUserId(string userId)
         {
             // User id matching here is case sensitive, unlike the XML store.
             return GetAllSessions().FirstOrDefault(s => s.UserId == userId);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void DeleteChatSession(string sessionId)
         {
             var session = _chatSessions.FirstOrDefault(s => s.UserChatSessionId == sessionId);
@@ -160,6 +173,7 @@ namespace ASPNETChatControl.DAL
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public List<ContactStatus> GetLastContactStatus(string sessionId)
         {
             if (!_lastContactsStatus.ContainsKey(sessionId))
@@ -172,6 +186,7 @@ namespace ASPNETChatControl.DAL
             return _lastContactsStatus[sessionId];
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SetLastContactStatus(string sessionId, List<ContactStatus> contactsStatus)
         {
             _lastContactsStatus[sessionId] = contactsStatus;
