@@ -368,7 +368,7 @@ namespace ASPNETChatControl
                         
                         string markupTxt = GetResourceContents(IsiPhone ? "ASPNETChatControl.Resources.iPhone.Templates.Markup.htm" : "ASPNETChatControl.Resources.Templates.Markup.htm");
 
-                        markupTxt = markupTxt.Replace("{SessionId}", CurrentChatSession.UserChatSessionId.ToString());
+                        markupTxt = markupTxt.Replace("{SessionId}", CurrentChatSession.UserChatSessionId);
                         markupTxt = markupTxt.Replace("{Username}", HttpUtility.JavaScriptStringEncode(CurrentChatSession.Username));
                         markupTxt = markupTxt.Replace("{ResponseJson}", responseJson);
                         markupTxt = markupTxt.Replace("{OfflineDisplay}", offlineDisplay);
@@ -423,7 +423,7 @@ namespace ASPNETChatControl
                 userId = ChatBLL.GetDummyUserId().ToString();
 
             if (string.IsNullOrEmpty(username))
-                username = "Guest-" + userId.ToString();
+                username = "Guest-" + userId;
 
             if (chatPhotoName == null)
                 chatPhotoName = string.Empty;

@@ -51,8 +51,7 @@ namespace ASPNETChatControl
                 }
             }
 
-            var str = ChatControl.GetResourceContents("ASPNETChatControl.Resources.Templates.DesignTimeTemplate.htm");
-            return str;
+            return ChatControl.GetResourceContents("ASPNETChatControl.Resources.Templates.DesignTimeTemplate.htm");
         }
 
         private bool IsHttpHandlerRegistered(HttpHandlerAction httpHandler)

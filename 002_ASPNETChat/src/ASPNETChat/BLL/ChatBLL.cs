@@ -134,7 +134,6 @@ namespace ASPNETChat.BLL
 
         internal static string GetUserPhotoName(string userId)
         {
-            IChatDataProvider manager = ChatControl.DataProvider;
             return GetChatSessionByUserId(userId)?.ChatPhotoName;
         }
 

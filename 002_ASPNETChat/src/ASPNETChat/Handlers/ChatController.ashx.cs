@@ -65,7 +65,7 @@ namespace ASPNETChat.Handlers
             string sessionId = Context.Request["SID"];
 
             // Get the user's chat session
-            UserChatSession senderSession = (UserChatSession)ASPNETChatControl.ChatControl.DataProvider.GetChatSessionBySessionId(sessionId);
+            UserChatSession senderSession = ASPNETChatControl.ChatControl.DataProvider.GetChatSessionBySessionId(sessionId);
             if (senderSession == null)
             {
                 return;                

@@ -79,7 +79,7 @@ namespace ASPNETChat.Handlers
             string chatSessionId = this._context.Request["SID"];
             if (!string.IsNullOrEmpty(chatSessionId))
             {
-                chatSession = (UserChatSession)ChatControl.DataProvider.GetChatSessionBySessionId(chatSessionId);
+                chatSession = ChatControl.DataProvider.GetChatSessionBySessionId(chatSessionId);
             }
 
             customUserId = (string.IsNullOrEmpty(customUserId) || customUserId == "-1") && chatSession != null ? chatSession.UserId : customUserId;

@@ -75,7 +75,7 @@ namespace ASPNETChat.LongPolling
             {
                 if (_lastContactStatus == null)
                 {
-                    _lastContactStatus = (List<ContactStatus>)ChatControl.DataProvider.GetLastContactStatus(_sessionId);
+                    _lastContactStatus = ChatControl.DataProvider.GetLastContactStatus(_sessionId);
                 }
                 return _lastContactStatus;
             }
@@ -94,7 +94,7 @@ namespace ASPNETChat.LongPolling
         {
             if (this._userChatSession == null)
             {
-                this._userChatSession = (UserChatSession)ChatControl.DataProvider.GetChatSessionBySessionId(this._sessionId);
+                this._userChatSession = ChatControl.DataProvider.GetChatSessionBySessionId(this._sessionId);
 
                 // Record the heartbeat (if this is the chatter's first call)
                 if (this.UserSession != null)
